@@ -114,18 +114,24 @@ static void to_utf8(const uint16_t *text, size_t length, char *out, size_t size)
     iconv_close(cd);
 }
 
-/* The folder of the monitor's key; Mono keeps key names lower-cased. */
+/* Appends a subkey's folder to a key's; Mono keeps key names lower-cased. */
+static void append_key(char *path, size_t size, const char *name)
+{
+    size_t start = strlen(path);
+
+    snprintf(path + start, size - start, "/%s", name);
+    for (; path[start] != '\0'; start++)
+        path[start] = tolower((unsigned char)path[start]);
+}
+
+/* The folder of the monitor's key. */
 static void monitor_key(const char *name, char *path, size_t size)
 {
     const char *root = getenv("MONO_REGISTRY_PATH");
-    size_t start;
 
-    snprintf(path, size, "%s/LocalMachine/system/currentcontrolset/control/print/monitors/",
+    snprintf(path, size, "%s/LocalMachine/system/currentcontrolset/control/print/monitors",
              root ? root : ".");
-    start = strlen(path);
-    snprintf(path + start, size - start, "%s", name);
-    for (; path[start] != '\0'; start++)
-        path[start] = tolower((unsigned char)path[start]);
+    append_key(path, size, name);
 }
 
 static int is_folder(const char *path)
@@ -197,9 +203,7 @@ int32_t XcvDataW(void *hXcv, const uint16_t *pszDataName, void *pInputData, uint
     /* Ports are keys Ports\<port> under the monitor's key. */
     snprintf(path, sizeof path, "%s/ports", (const char *)hXcv);
     mkdir(path, 0755);
-    snprintf(path + strlen(path), sizeof path - strlen(path), "/%s", port);
-    for (char *c = strrchr(path, '/'); *c != '\0'; c++)
-        *c = tolower((unsigned char)*c);
+    append_key(path, sizeof path, port);
     if (mkdir(path, 0755) != 0) {
         *pwdStatus = ERROR_ALREADY_EXISTS;
         return 0;
