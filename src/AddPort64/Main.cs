@@ -231,7 +231,7 @@ namespace AddPort64
         string[] PMFiles = new string[2];
         private void Main_Load(object sender, EventArgs e)
         {
-            // args[0] is the program path, so the ten values used here are args[1] to args[9].
+            // args[0] is the program path, so the nine values used here are args[1] to args[9].
             // Fewer arguments, or a non-numeric protocol or port, throw before anything is
             // changed.
             string[] args = Environment.GetCommandLineArgs();
